@@ -24,5 +24,21 @@ namespace FlashLoader
                 Console.WriteLine(port.ToString());
             }
         }
+
+        [Test]
+        public void PortsComeFromTheDriver()
+        {
+            Environment.SetEnvironmentVariable("ASIMCOMM_PORTS", "1,3");
+            try
+            {
+                Port.PortDesc[] ports = Port.EnumAvailPorts();
+                Assert.AreEqual(new[] { "COM1", "COM3" }, Array.ConvertAll(ports, p => p.ToString()));
+                Assert.Throws<System.IO.IOException>(() => new Port(2));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ASIMCOMM_PORTS", null);
+            }
+        }
     }
 }
