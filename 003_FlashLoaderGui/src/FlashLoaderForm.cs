@@ -444,9 +444,9 @@ namespace FlashLoaderGui
             txtLower.Text = ConfigSettings.ReadString("Scan-Range-From", "1");
             txtUpper.Text = ConfigSettings.ReadString("Scan-Range-To", "10");
 
-            // The profile is always "Radio" at startup. The saved profile name is written on save
-            // but not read back here, and if no item matches, the first one stays selected.
-            string c_prof = "Radio";
+            // The saved profile and port are selected again; if no item matches, the first one
+            // stays selected.
+            string c_prof = ConfigSettings.ReadString("Communication-Profile", "Radio");
             string c_port = ConfigSettings.ReadString("Communication-Port", "COM1");
             for (int i = 0; i < cmbProfile.Items.Count; i++ )
             {
