@@ -17,17 +17,12 @@ namespace Memory
             }
         }
 
-        internal ICollection<int> Addresses
+        internal ICollection<KeyValuePair<int, byte>> Bytes
         {
             get
             {
-                return bytes.Keys;
+                return bytes;
             }
-        }
-
-        internal byte Get(int address)
-        {
-            return bytes[address];
         }
 
         /// <summary>
@@ -75,15 +70,13 @@ namespace Memory
     /// </summary>
     public class MemoryReader
     {
-        private Memory memory;
-        private int[] addresses;
+        private KeyValuePair<int, byte>[] bytes;
         private int position;
 
         public MemoryReader(Memory memory)
         {
-            this.memory = memory;
-            this.addresses = new int[memory.Addresses.Count];
-            memory.Addresses.CopyTo(this.addresses, 0);
+            this.bytes = new KeyValuePair<int, byte>[memory.Bytes.Count];
+            memory.Bytes.CopyTo(this.bytes, 0);
             this.position = 0;
         }
 
@@ -93,15 +86,15 @@ namespace Memory
         /// </summary>
         public Block Read(int max)
         {
-            if (position >= addresses.Length)
+            if (position >= bytes.Length)
                 return null;
 
-            int start = addresses[position];
+            int start = bytes[position].Key;
             List<byte> data = new List<byte>();
-            while (position < addresses.Length && data.Count < max
-                   && addresses[position] == start + data.Count)
+            while (position < bytes.Length && data.Count < max
+                   && bytes[position].Key == start + data.Count)
             {
-                data.Add(memory.Get(addresses[position]));
+                data.Add(bytes[position].Value);
                 position++;
             }
             return new Block(start, data.ToArray());

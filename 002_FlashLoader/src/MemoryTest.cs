@@ -8,7 +8,7 @@ namespace Memory
         [Test]
         public void ReadSplitsAtMaxAndAtGaps()
         {
-            MemoryReader reader = new MemoryReader(new TITextReader(TITextReaderTest.Write(TITextReaderTest.Image)).Read());
+            MemoryReader reader = new MemoryReader(TITextReaderTest.Read(TITextReaderTest.Image));
             Block block = reader.Read(3);
             Assert.AreEqual(0x1000, block.Offset);
             Assert.AreEqual(new byte[] { 1, 2, 3 }, block.Read());
@@ -24,7 +24,7 @@ namespace Memory
         [Test]
         public void ExcludeRangeDropsBothEnds()
         {
-            Memory memory = new TITextReader(TITextReaderTest.Write(TITextReaderTest.Image)).Read();
+            Memory memory = TITextReaderTest.Read(TITextReaderTest.Image);
             memory.ExcludeRange(0x1001, 0x1003);
             Assert.AreEqual("1000:01 1004:05 2000:AA-BB ", TITextReaderTest.Blocks(memory));
         }

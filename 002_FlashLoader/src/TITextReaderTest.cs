@@ -10,13 +10,20 @@ namespace Memory
         public const string Image = "#Typ = PRO\n#HW-ID = 0x1230\n@1000\n01 02 03 04\n05\n@2000\nAA bb\nq\n";
 
         /// <summary>
-        /// Writes text to a new temporary file and returns its path.
+        /// Reads text through a temporary file, as TITextReader reads a file.
         /// </summary>
-        public static string Write(string text)
+        public static Memory Read(string text)
         {
             string path = Path.GetTempFileName();
-            File.WriteAllText(path, text);
-            return path;
+            try
+            {
+                File.WriteAllText(path, text);
+                return new TITextReader(path).Read();
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         /// <summary>
@@ -35,14 +42,14 @@ namespace Memory
         [Test]
         public void ReadsSectionsAndSkipsHeader()
         {
-            Assert.AreEqual("1000:01-02-03-04-05 2000:AA-BB ", Blocks(new TITextReader(Write(Image)).Read()));
+            Assert.AreEqual("1000:01-02-03-04-05 2000:AA-BB ", Blocks(Read(Image)));
         }
 
         [Test]
         public void NoTITextThrows()
         {
-            Assert.Catch(() => new TITextReader(Write("@1000\n01 0G\nq\n")).Read());
-            Assert.Catch(() => new TITextReader(Write("01 02\n@1000\nq\n")).Read());
+            Assert.Catch(() => Read("@1000\n01 0G\nq\n"));
+            Assert.Catch(() => Read("01 02\n@1000\nq\n"));
         }
     }
 }
