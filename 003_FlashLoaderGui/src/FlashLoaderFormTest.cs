@@ -73,8 +73,9 @@ namespace FlashLoaderGui
         {
             Find<TextBox>("txtLower").Text = "1";
             Find<TextBox>("txtUpper").Text = "10";
-            Find<Button>("btnAdvanceState").PerformClick();
-            WaitFor(() => Find<Label>("lblState").Text == "Keep alive");
+            Button advance = Find<Button>("btnAdvanceState");
+            advance.PerformClick();
+            WaitFor(() => Find<Label>("lblState").Text == "Keep alive" && advance.Enabled && advance.Text == "Program");
         }
 
         /// <summary>
