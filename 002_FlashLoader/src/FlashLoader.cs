@@ -279,6 +279,7 @@ namespace FlashLoader
         private bool m_selected;
         private bool m_broadcast;
         private bool m_wrongSelection;
+        private bool m_detectorFailed;
         private bool m_cancel;
         private byte m_lower;
         private byte m_upper;
@@ -429,12 +430,14 @@ namespace FlashLoader
                 {
                     m_detectors.Remove(det);
                     OnLog(deadr, "Finishing sequence failed");
+                    m_detectorFailed = true;
                     result = false;
                 }
                 else
                 {
                     m_detectors.Remove(det);
                     OnLog(deadr, "Unknown error occurred");
+                    m_detectorFailed = true;
                     result = false;
                 }
             }
@@ -642,7 +645,7 @@ namespace FlashLoader
                     FlashLoaderFrame frame = (FlashLoaderFrame)m_frames[i];
                     fld.SendFrame(frame);
 
-                    OnPacketSent(i, (frame[0] << 8) | frame[1], frame.Length, packetinround, packetsinround);
+                    OnPacketSent(i, (frame[2] << 16) | (frame[3] << 8) | frame[4], frame.Length, packetinround, packetsinround);
                     Sleep(m_profile.waitBetweenFrames);
                     m_packets[i] = true;
                     packetinround++;
@@ -721,7 +724,7 @@ namespace FlashLoader
                 bool finishedRound;
                 // Another round runs only while the round limit is not reached, some packet bit is
                 // still clear and some detector is unfinished. A detector that gives no response
-                // clears no bits, so after a full send it ends the loop.
+                // clears no bits, so after a full send it ends the loop, and the run is an error.
                 do
                 {
                     // loop through frames
@@ -735,13 +738,13 @@ namespace FlashLoader
                 }
                 while ((m_round < m_profile.askRounds) && (!AllFramesAccepted()) && (!finishedRound));
 
-                if (m_round < this.m_profile.askRounds)
+                if (finishedRound && !m_detectorFailed)
                 {
                     OnFinished(0);
                 }
                 else
                 {
-                    throw new Exception("Ask rounds exceeded");
+                    throw new Exception(AllFramesAccepted() ? "Detector failed" : "Ask rounds exceeded");
                 }
             }
             catch (CancelException)

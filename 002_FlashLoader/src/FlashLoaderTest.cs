@@ -14,7 +14,7 @@ namespace FlashLoader
     [TestFixture]
     public class FlashLoaderTest
     {
-        private static CommunicationProfile fast = new CommunicationProfile("Test", 64, 10, 0, 0, 0, 0, 1);
+        private CommunicationProfile fast;
         private string folder;
         private string image;
 
@@ -31,6 +31,7 @@ namespace FlashLoader
         [SetUp]
         public void SetUp()
         {
+            fast = new CommunicationProfile("Test", 64, 10, 0, 0, 0, 0, 1);
             folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             image = Path.Combine(folder, "image.txt");
@@ -102,6 +103,9 @@ namespace FlashLoader
             string expected = TITextReaderTest.Blocks(new TITextReader(image).Read());
             Assert.AreEqual(expected, Flashed(folder, 3));
             Assert.AreEqual(expected, Flashed(folder, 5));
+            // Every frame confirmed in the last round allowed is still a success.
+            fast.askRounds = 1;
+            Assert.AreEqual(FinishedEventArgs.STATUS_OK, Start(1, 10, SelectAll).Status);
         }
 
         [Test]
@@ -112,6 +116,15 @@ namespace FlashLoader
             Assert.AreEqual(FinishedEventArgs.STATUS_OK, run.Status);
             StringAssert.Contains("3: Missing 1 frames\n3: OK\n", run.Log.ToString());
             Assert.AreEqual(TITextReaderTest.Blocks(new TITextReader(image).Read()), Flashed(folder, 3));
+        }
+
+        [Test]
+        public void SelectedDetectorWithoutAnswerIsAnError()
+        {
+            Run run = Start(1, 10, delegate(FlashLoader fld) { fld.SelectDetector(3); fld.SelectDetector(7); fld.EndDetectorSelection(false, false); });
+            Assert.AreEqual(-1, run.Status);
+            Assert.AreEqual("Detector failed", run.Error);
+            StringAssert.Contains("7: No response from detector", run.Log.ToString());
         }
 
         [Test]

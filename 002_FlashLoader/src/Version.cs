@@ -22,7 +22,8 @@ namespace FlashLoader
 		{
 			try
 			{
-				ReadVersion(new System.IO.StreamReader(filename));
+				using (System.IO.StreamReader reader = new System.IO.StreamReader(filename))
+					ReadVersion(reader);
 			} catch (Exception) { }
 		}
 
