@@ -460,7 +460,7 @@ namespace FlashLoaderGui
             }
             txtFilename.Text = ConfigSettings.ReadString("Filename", "");
             // The version label is filled only for a file that exists. If the file is missing,
-            // m_currentFileVersion stays null until a file is chosen or reloaded.
+            // m_currentFileVersion stays null until a file is chosen or scanned.
             if (System.IO.File.Exists(txtFilename.Text))
                 DisplayFileInfo();
             rts = ConfigSettings.ReadBoolean("Communication-RTS", false);
@@ -722,10 +722,12 @@ namespace FlashLoaderGui
 
         /// <summary>
         /// Closing goes through the state machine first so a running loader is told to cancel, and
-        /// the settings are then saved.
+        /// the settings are then saved. When the load ended before the state machine was set up
+        /// (no port), nothing runs and nothing was restored, so nothing is saved.
         /// </summary>
         private void FlashLoaderForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (stCurrent == null) return;
             AdvanceState("cancel");
             SaveSettings();
         }
@@ -1000,6 +1002,8 @@ namespace FlashLoaderGui
             // Settings are saved before the scan so the range, port and file used survive a crash
             // during flashing.
             SaveSettings();
+            // The detectors are matched to this file, also when its name was typed in.
+            DisplayFileInfo();
             txtFilename.Enabled = false;
             btnOpenFile.Enabled = false;
             cmbPort.Enabled = false;

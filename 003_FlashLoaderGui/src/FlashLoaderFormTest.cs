@@ -115,7 +115,14 @@ namespace FlashLoaderGui
         [Test]
         public void CancelInKeepAlive()
         {
+            // A file name typed in, not chosen with "...", is the one the detectors are matched to.
+            string typed = Path.Combine(folder, "typed.txt");
+            File.WriteAllText(typed, File.ReadAllText(image).Replace("0x1230", "0x1240"));
+            Find<TextBox>("txtFilename").Text = typed;
             ScanToKeepAlive();
+            ListView detectors = Find<ListView>("tlDetectors");
+            Assert.AreEqual("HWID mismatch", detectors.Items[0].SubItems[5].Text);
+            Assert.AreEqual("found", detectors.Items[1].SubItems[5].Text);
             Find<Button>("btnCancel").PerformClick();
             WaitFor(() => Find<Label>("lblState").Text == "Idle");
             StringAssert.Contains(";    > Job cancelled", ShowLog());
@@ -128,6 +135,23 @@ namespace FlashLoaderGui
             AboutBox about = Application.OpenForms.OfType<AboutBox>().Single();
             StringAssert.Contains(typeof(FlashLoaderForm).Assembly.GetName().Version.ToString(), about.Controls[0].Text);
             about.Close();
+        }
+
+        [Test]
+        public void NoPortEndsTheProgram()
+        {
+            Environment.SetEnvironmentVariable("ASIMCOMM_PORTS", "none");
+            System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += delegate
+            {
+                foreach (Form message in Application.OpenForms.Cast<Form>().Where(f => !(f is FlashLoaderForm)).ToList())
+                    message.Close();
+            };
+            closer.Start();
+            FlashLoaderForm noPort = new FlashLoaderForm();
+            noPort.Show();
+            closer.Dispose();
+            Assert.IsFalse(noPort.Visible);
         }
 
         [Test]

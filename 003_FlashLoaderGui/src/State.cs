@@ -30,7 +30,7 @@ namespace FlashLoaderGui {
         /// </summary>
         public State Input(State current, object input) {
             if (InputEvent != null)
-                return InputEvent(this, input);
+                return InputEvent(current, input);
             return null;
         }
     }
