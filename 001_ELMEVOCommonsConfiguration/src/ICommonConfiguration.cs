@@ -569,10 +569,9 @@ namespace ELMEVO.Commons.Configuration
 
 		private XmlElement GetElement(string key, XmlDocument doc)
 		{
-			// "//add" searches the whole document, not only the appSettings node, so an add
-			// element elsewhere with a matching key is also found; the first match in document
-			// order wins.
-			foreach (XmlNode node in GetAppsettingsNode(doc).SelectNodes("//add"))
+			// Only the add elements of the appSettings node are searched; the first match in
+			// document order wins.
+			foreach (XmlNode node in GetAppsettingsNode(doc).SelectNodes("add"))
 			{
 				XmlElement element = node as XmlElement;
 				if (element != null && element.HasAttribute("key") && element.GetAttribute("key") == key)
