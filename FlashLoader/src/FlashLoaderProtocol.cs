@@ -171,21 +171,6 @@ namespace FlashLoader
     }
 
     /// <summary>
-    /// Status values of the Finished event, as the GUI names them.
-    /// </summary>
-    public class FRFinishedStatus
-    {
-        /// <summary>
-        /// All detectors were properly loaded.
-        /// </summary>
-        public const int Successful = FinishedEventArgs.STATUS_OK;
-        /// <summary>
-        /// There was none detector found.
-        /// </summary>
-        public const int Cancelled = FinishedEventArgs.STATUS_NODETFOUND;
-    }
-
-    /// <summary>
     /// Counts CRC codes.
     /// </summary>
     public class Crc

@@ -559,8 +559,8 @@ namespace FlashLoaderGui
         {
             switch (e.Status)
             {
-                case FRFinishedStatus.Cancelled: AdvanceState("finished"); break;
-                case FRFinishedStatus.Successful:
+                case FinishedEventArgs.STATUS_NODETFOUND: AdvanceState("finished"); break;
+                case FinishedEventArgs.STATUS_OK:
                     {
                         LogLine("Finished");
                         AdvanceState("finished");
