@@ -458,7 +458,7 @@ namespace FlashLoader
 
         protected void StopWatchdog()
         {
-            this.fld.StopWatchdog(0);
+            this.fld.StopWatchdog(FlashLoaderFrame.ADR_BROADCAST);
             Sleep(this.m_profile.waitAfterStopWatchdog);
         }
 
@@ -532,7 +532,7 @@ namespace FlashLoader
         {
             try
             {
-                fld.Wait(0);
+                fld.Wait(FlashLoaderFrame.ADR_BROADCAST);
             }
             catch (System.Exception)
             {
@@ -544,7 +544,7 @@ namespace FlashLoader
         {
             try
             {
-                fld.RunProgram(0);
+                fld.RunProgram(FlashLoaderFrame.ADR_BROADCAST);
             }
             catch (System.Exception)
             {
@@ -568,7 +568,7 @@ namespace FlashLoader
             // in turn, with one settle delay after the last.
             if (m_broadcast)
             {
-                fld.EraseFlash(0, 0, 0);
+                fld.EraseFlash(FlashLoaderFrame.ADR_BROADCAST, 0, 0);
                 Sleep(m_profile.waitAfterClearFlash);
             }
             else
@@ -697,7 +697,7 @@ namespace FlashLoader
 
                 if (!FindDetectors())
                 {
-                    OnFinished(1);
+                    OnFinished(FinishedEventArgs.STATUS_NODETFOUND);
                     RunProgram();
                     this.ClosePort();
                     return;
@@ -740,7 +740,7 @@ namespace FlashLoader
 
                 if (finishedRound && !m_detectorFailed)
                 {
-                    OnFinished(0);
+                    OnFinished(FinishedEventArgs.STATUS_OK);
                 }
                 else
                 {

@@ -292,7 +292,7 @@ namespace FlashLoader
         /// <summary>
         /// Wait command frame.
         /// </summary>
-        private FlashLoaderFrame waitFrame = new FlashLoaderFrame(0x00, FlashLoaderFrame.CMD_WAIT);
+        private FlashLoaderFrame waitFrame = new FlashLoaderFrame(FlashLoaderFrame.ADR_BROADCAST, FlashLoaderFrame.CMD_WAIT);
 
         /// <summary>
         /// FlashLoaderProtocol constructor.
