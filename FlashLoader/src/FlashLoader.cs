@@ -1013,7 +1013,7 @@ namespace FlashLoader
             // checksum. With ElmevoFrame that is 5 bytes plus the payload.
             byte[] d = new byte[4 + this.payloadSize + chksum.Length];
 
-            d[0] = (byte)0xFF;
+            d[0] = 0xFF;
             d[1] = this.address;
             d[2] = this.command;
             d[3] = this.payloadSize;

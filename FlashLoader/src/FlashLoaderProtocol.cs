@@ -262,7 +262,7 @@ namespace FlashLoader
                 // entry; the low byte moves up and the old top byte is discarded.
                 byte index = (byte)(crcCode >> 8);
                 index ^= b;
-                crcCode = (ushort)((crcCode << 8) ^ (ushort)crc[index]);
+                crcCode = (ushort)((crcCode << 8) ^ crc[index]);
             }
             /// <summary>
             /// Finalization of crc code.

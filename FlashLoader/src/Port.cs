@@ -79,10 +79,7 @@ namespace FlashLoader
                 // returned by the exchange.
                 Type type = frame.GetType();
                 ConstructorInfo constructorInfoObj = type.GetConstructor(new Type[] { typeof(byte[]), typeof(int) });
-                object invokedType = constructorInfoObj.Invoke(new object[]{readBuffer, r});
-                Frame responseFrame = (Frame)invokedType;
-
-                return responseFrame;
+                return (Frame)constructorInfoObj.Invoke(new object[]{readBuffer, r});
             }
 
             public class PortDesc
@@ -125,7 +122,7 @@ namespace FlashLoader
 
                 // Keeps ports set in the first mask but not the second; 0b1011 & ~0b0010 gives
                 // 0b1001, i.e. COM1 and COM4.
-                uint dwPortMask = (uint)(dwInPortsUseMask & ~dwOutPortsUseMask);
+                uint dwPortMask = dwInPortsUseMask & ~dwOutPortsUseMask;
                 for (int i1 = 0; i1 < 32; ++i1)
                 {
                     // Bit i maps to COM(i+1); every listed port is marked not in use.
