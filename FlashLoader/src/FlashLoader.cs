@@ -372,14 +372,14 @@ namespace FlashLoader
         }
 
         /// <summary>
-        /// Check étre all Frames are received
+        /// Checks whether all frames are received
         /// </summary>
         protected bool CheckMissingPackets(object det)
         {
             bool result = true;
 
             FlashLoaderFrame resendframe = null;
-            byte deadr = (byte)det;
+            byte detAddr = (byte)det;
             // Up to five attempts are made. After an exception the next attempt waits 20 ms, while
             // a null reply retries at once. Using them all up is logged as no response.
             int retry = 5;
@@ -389,7 +389,7 @@ namespace FlashLoader
                 try
                 {
                     retry--;
-                    resendframe = this.fld.CheckMissingPackets(deadr, (ushort)m_packets.Length);
+                    resendframe = this.fld.CheckMissingPackets(detAddr, (ushort)m_packets.Length);
                 }
                 catch (System.Exception)
                 {
@@ -406,7 +406,7 @@ namespace FlashLoader
 
                 if (missing < m_packets.Length)
                 {
-                    OnLog(deadr, "Missing " + (m_packets.Length - missing) + " frames");
+                    OnLog(detAddr, "Missing " + (m_packets.Length - missing) + " frames");
 
                     for (int i = 0; i < resendframe.Length - 2; i += 2)
                     {
@@ -424,26 +424,26 @@ namespace FlashLoader
                     // Confirmed detectors are dropped so later rounds only query the rest.
                     // CheckFrames iterates over a copy because of this removal.
                     m_detectors.Remove(det);
-                    OnLog(deadr, "OK");
+                    OnLog(detAddr, "OK");
                 }
                 else if (missing == m_packets.Length + 1)
                 {
                     m_detectors.Remove(det);
-                    OnLog(deadr, "Finishing sequence failed");
+                    OnLog(detAddr, "Finishing sequence failed");
                     m_detectorFailed = true;
                     result = false;
                 }
                 else
                 {
                     m_detectors.Remove(det);
-                    OnLog(deadr, "Unknown error occurred");
+                    OnLog(detAddr, "Unknown error occurred");
                     m_detectorFailed = true;
                     result = false;
                 }
             }
             else
             {
-                OnLog(deadr, "No response from detector");
+                OnLog(detAddr, "No response from detector");
                 result = false;
             }
 
@@ -664,7 +664,7 @@ namespace FlashLoader
         }
 
         /// <summary>
-        /// Check étre all Packets are send
+        /// Checks whether all packets are sent
         /// </summary>
         protected bool AllFramesAccepted()
         {

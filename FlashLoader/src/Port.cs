@@ -47,9 +47,9 @@ namespace FlashLoader
             {
                 try
                 {
-                    Byte[] response = frame.GetBytes();
+                    Byte[] wrBuf = frame.GetBytes();
 
-                    int r = ELMEVOCommDLL.AC_send(portHandle, response, response.Length, 5);
+                    int r = ELMEVOCommDLL.AC_send(portHandle, wrBuf, wrBuf.Length, 5);
 
                     // Negative results from the native send are reported as IOException.
                     if (r < 0)
@@ -113,7 +113,7 @@ namespace FlashLoader
 
             public static PortDesc[] EnumAvailPorts()
             {
-                ArrayList a = new ArrayList();
+                ArrayList ports = new ArrayList();
 
                 uint dwInPortsUseMask;
                 uint dwOutPortsUseMask;
@@ -123,17 +123,17 @@ namespace FlashLoader
                 // Keeps ports set in the first mask but not the second; 0b1011 & ~0b0010 gives
                 // 0b1001, i.e. COM1 and COM4.
                 uint dwPortMask = dwInPortsUseMask & ~dwOutPortsUseMask;
-                for (int i1 = 0; i1 < 32; ++i1)
+                for (int i = 0; i < 32; ++i)
                 {
                     // Bit i maps to COM(i+1); every listed port is marked not in use.
                     if ((dwPortMask & 1) == 1)
                     {
-                        a.Add(new PortDesc(false, (i1 + 1)));
+                        ports.Add(new PortDesc(false, (i + 1)));
                     }
                     dwPortMask = dwPortMask >> 1;
                 }
 
-                return (PortDesc[])a.ToArray(typeof(PortDesc));
+                return (PortDesc[])ports.ToArray(typeof(PortDesc));
             }
     }
 }
