@@ -18,7 +18,7 @@ namespace FlashLoaderGui
         private FlashLoader.Version m_currentFileVersion = null;
         private System.Windows.Forms.Label lblFile;
         private System.Windows.Forms.Label lblPort;
-        private System.Windows.Forms.Label lplProfile;
+        private System.Windows.Forms.Label lblProfile;
         private System.Windows.Forms.Button btnOpenFile;
         private System.Windows.Forms.ComboBox cmbPort;
         private System.Windows.Forms.ComboBox cmbProfile;
@@ -37,7 +37,7 @@ namespace FlashLoaderGui
         private System.Windows.Forms.Button btnAdvanceState;
         private int lower;
         private int upper;
-        private Button btnSaveLog;
+        private Button btnShowLog;
         private ProgressBar prgFrames;
         private StringBuilder sbLog;
         private Panel panel1;
@@ -89,7 +89,7 @@ namespace FlashLoaderGui
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FlashLoaderForm));
             this.lblFile = new System.Windows.Forms.Label();
             this.lblPort = new System.Windows.Forms.Label();
-            this.lplProfile = new System.Windows.Forms.Label();
+            this.lblProfile = new System.Windows.Forms.Label();
             this.txtFilename = new System.Windows.Forms.TextBox();
             this.btnOpenFile = new System.Windows.Forms.Button();
             this.cmbPort = new System.Windows.Forms.ComboBox();
@@ -105,7 +105,7 @@ namespace FlashLoaderGui
             this.btnCancel = new System.Windows.Forms.Button();
             this.prgFrames = new System.Windows.Forms.ProgressBar();
             this.lblState = new System.Windows.Forms.Label();
-            this.btnSaveLog = new System.Windows.Forms.Button();
+            this.btnShowLog = new System.Windows.Forms.Button();
             this.panel1 = new System.Windows.Forms.Panel();
             this.tlDetectors = new System.Windows.Forms.ListView();
             this.colProgram = new System.Windows.Forms.ColumnHeader();
@@ -139,13 +139,13 @@ namespace FlashLoaderGui
             this.lblPort.TabIndex = 3;
             this.lblPort.Text = "Port";
             // 
-            // lplProfile
+            // lblProfile
             // 
-            this.lplProfile.Location = new System.Drawing.Point(352, 72);
-            this.lplProfile.Name = "lplProfile";
-            this.lplProfile.Size = new System.Drawing.Size(48, 16);
-            this.lplProfile.TabIndex = 4;
-            this.lplProfile.Text = "Profile";
+            this.lblProfile.Location = new System.Drawing.Point(352, 72);
+            this.lblProfile.Name = "lblProfile";
+            this.lblProfile.Size = new System.Drawing.Size(48, 16);
+            this.lblProfile.TabIndex = 4;
+            this.lblProfile.Text = "Profile";
             // 
             // txtFilename
             // 
@@ -186,7 +186,7 @@ namespace FlashLoaderGui
             this.grpSettings.Controls.Add(this.txtLower);
             this.grpSettings.Controls.Add(this.lblRangeLower);
             this.grpSettings.Controls.Add(this.cmbPort);
-            this.grpSettings.Controls.Add(this.lplProfile);
+            this.grpSettings.Controls.Add(this.lblProfile);
             this.grpSettings.Controls.Add(this.txtFilename);
             this.grpSettings.Controls.Add(this.cmbProfile);
             this.grpSettings.Controls.Add(this.lblPort);
@@ -284,14 +284,14 @@ namespace FlashLoaderGui
             this.lblState.TabIndex = 14;
             this.lblState.Text = "Idle";
             // 
-            // btnSaveLog
+            // btnShowLog
             // 
-            this.btnSaveLog.Location = new System.Drawing.Point(200, 112);
-            this.btnSaveLog.Name = "btnSaveLog";
-            this.btnSaveLog.Size = new System.Drawing.Size(88, 23);
-            this.btnSaveLog.TabIndex = 15;
-            this.btnSaveLog.Text = "Show log";
-            this.btnSaveLog.Click += new System.EventHandler(this.btnSaveLog_Click);
+            this.btnShowLog.Location = new System.Drawing.Point(200, 112);
+            this.btnShowLog.Name = "btnShowLog";
+            this.btnShowLog.Size = new System.Drawing.Size(88, 23);
+            this.btnShowLog.TabIndex = 15;
+            this.btnShowLog.Text = "Show log";
+            this.btnShowLog.Click += new System.EventHandler(this.btnShowLog_Click);
             // 
             // panel1
             // 
@@ -300,7 +300,7 @@ namespace FlashLoaderGui
             this.panel1.Controls.Add(this.btnCancel);
             this.panel1.Controls.Add(this.prgFrames);
             this.panel1.Controls.Add(this.lblState);
-            this.panel1.Controls.Add(this.btnSaveLog);
+            this.panel1.Controls.Add(this.btnShowLog);
             this.panel1.Dock = System.Windows.Forms.DockStyle.Top;
             this.panel1.Location = new System.Drawing.Point(0, 24);
             this.panel1.Name = "panel1";
@@ -813,7 +813,7 @@ namespace FlashLoaderGui
         #endregion
         #region DisplayControl
 
-        private void btnSaveLog_Click(object sender, EventArgs e)
+        private void btnShowLog_Click(object sender, EventArgs e)
         {
             new LogForm() { Log = sbLog.ToString() }.ShowDialog();
         }
@@ -1101,7 +1101,7 @@ namespace FlashLoaderGui
         private void stProgramming_EnterEvent(State ancestor, State current)
         {
             lblState.Text = "Programming";
-            bool programmed_something = true;
+            bool all_selected = true;
             bool smth_wrong_selected = false;
 
             tlDetectors.BeginUpdate();
@@ -1118,7 +1118,7 @@ namespace FlashLoaderGui
                 {
                     m_fld.SelectDetector((byte)dr.Address);
                     dr.Status = "programming";
-                    programmed_something &= true;
+                    all_selected &= true;
                 }
                 else if (lvi.Checked && dr.Status != "found")
                 {
@@ -1126,7 +1126,7 @@ namespace FlashLoaderGui
                 }
                 else
                 {
-                    programmed_something &= false;
+                    all_selected &= false;
                 }
                 i++;
             }
@@ -1134,7 +1134,7 @@ namespace FlashLoaderGui
             btnAdvanceState.Enabled = false;
             // Both flags are passed on, so the loader decides what to do with an empty or partly
             // wrong selection.
-            m_fld.EndDetectorSelection(programmed_something, smth_wrong_selected);
+            m_fld.EndDetectorSelection(all_selected, smth_wrong_selected);
         }
 
         private State stProgramming_InputEvent(State current, object input)

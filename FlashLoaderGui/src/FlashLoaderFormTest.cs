@@ -90,7 +90,7 @@ namespace FlashLoaderGui
                 log = logForm.Controls[0].Text;
                 logForm.Close();
             });
-            Find<Button>("btnSaveLog").PerformClick();
+            Find<Button>("btnShowLog").PerformClick();
             return log;
         }
 
